@@ -76,6 +76,7 @@ public class CodecTests
         Assert.Equal("not an MNG file", Error(File([137, 80, 78, 71, 13, 10, 26, 10], Chunk("IEND"))));
         Assert.Equal("the file is cut short", Error(good[..60]));
         Assert.Equal("unsupported MNG chunk ABCD", Error(Mng(Mhdr(1, 1, 1000), Chunk("ABCD"), Chunk("MEND"))));
+        Assert.Equal("bad image data", Error(Mng(Mhdr(1, 1, 1000), Picture(1, 1, 8, 6, 0, 1, 2), Chunk("MEND"))));  // ends early
         Assert.Equal("bad image data", Error(Mng(Mhdr(1, 1, 1000),
             Chunk("IHDR", [.. U32(1), .. U32(1), 8, 6, 0, 0, 0]), Chunk("IDAT", 1, 2, 3), Chunk("IEND"), Chunk("MEND"))));
     }
@@ -109,6 +110,11 @@ public class CodecTests
         Assert.Equal(new[] { few, soft }, image.Frames.Select(f => f.Rgba));
         Assert.Equal(new long[] { 70, 250 }, image.Frames.Select(f => f.Ms));
         Assert.Equal(new[] { 1, 2 }, progress);
+
+        byte[] many = [.. Enumerable.Range(0, 257).SelectMany(i => new byte[] { (byte)i, (byte)(i >> 8), 7, 255 })];
+        file = MngCodec.Encode(257, 1, [new MngFrame(many, 100)]);
+        Assert.DoesNotContain("PLTE", Encoding.Latin1.GetString(file));                  // too many colours
+        Assert.Equal(many, MngCodec.Decode(file).Frames[0].Rgba);
     }
 
     [Fact]
