@@ -218,7 +218,7 @@ internal sealed class Bitmap(SizeInt32 size) : IFileTypeBitmapSource, IFileTypeB
 
         for (int y = 0; y < size.Height; y++)
         {
-            Buffer.MemoryCopy((void*)(from.Buffer + y * row), (void*)(buffer + (nint)y * bufferStride), row, row);
+            Buffer.MemoryCopy((void*)(from.Buffer + y * from.BufferStride), (void*)(buffer + (nint)y * bufferStride), row, row);
         }
     }
 
