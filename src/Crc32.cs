@@ -35,7 +35,7 @@ internal static class Crc32
     {
         foreach (var b in data)
         {
-            crc = Table[(int)((crc ^ b) & 0xFF)] ^ (crc >> 8);
+            crc = Table[(crc ^ b) & 0xFF] ^ (crc >> 8);
         }
 
         return crc;

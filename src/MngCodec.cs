@@ -837,7 +837,7 @@ public static class MngCodec
     /// A delay of at least 1 ms means no frame reads back as zero delay, which Decode would skip
     /// unless every delay were zero.
     /// </summary>
-    private static long Clamp(long ms) => Math.Clamp(ms, 1, 2147483647);
+    private static long Clamp(long ms) => Math.Clamp(ms, 1, int.MaxValue);
 
     /// <summary>Draws one RGBA buffer over another of the same size with
     /// plain source-over alpha compositing.</summary>
