@@ -315,12 +315,12 @@ public static class MngCodec
         // what the whole film says, until MEND
         long width = 0, height = 0, ticksPerSecond = 0;
         var frames = new List<MngFrame>();
-        // The current framing mode and delay, inherited by each new group. nextAccumulate is the
-        // default delay restored at the next FRAM when a delay was set for one group only, which
-        // pendingAccumulate marks.
+        // The current framing mode and delay, inherited by each new group. defaultDelay is
+        // restored at the next FRAM when a delay was set for one group only, which
+        // delayForOneGroup marks.
         int mode = 1;
-        long frameDelay = 1, nextAccumulate = 1;
-        bool pendingAccumulate = false;
+        long frameDelay = 1, defaultDelay = 1;
+        bool delayForOneGroup = false;
         // Assigned only after parsing; AddFrame is called only from the render loop, after they
         // are set.
         int W, H;
@@ -408,7 +408,7 @@ public static class MngCodec
                 // groups that follow.
                 EndGroup();
                 // A delay set for one group only expires here, going back to the default.
-                if (pendingAccumulate) { frameDelay = nextAccumulate; pendingAccumulate = false; }
+                if (delayForOneGroup) { frameDelay = defaultDelay; delayForOneGroup = false; }
                 // mode, name, frame-delay change: fields of a zero-length FRAM keep what they were
                 if (length > 0)
                 {
@@ -418,22 +418,22 @@ public static class MngCodec
                     if (wanted != 0) mode = wanted;
                     // Skips the NUL-terminated name; the byte after the NUL is the delay-change
                     // flag.
-                    long at2 = first + 1;
-                    while (at2 < last && s[at2] != 0) at2++;
-                    long at3 = at2 + 1;
-                    if (at3 < last)
+                    long nameEnd = first + 1;
+                    while (nameEnd < last && s[nameEnd] != 0) nameEnd++;
+                    long changeAt = nameEnd + 1;
+                    if (changeAt < last)
                     {
-                        int change = s[at3];
+                        int change = s[changeAt];
                         if (change != 0)
                         {
-                            if (change > 2 || at3 + 8 > last) throw new MngException("unsupported frame delay");
+                            if (change > 2 || changeAt + 8 > last) throw new MngException("unsupported frame delay");
                             // The delay is read four bytes past the flag. For a FRAM written by
                             // Encode, the flag sits at body byte 2 and the delay at bytes 6–9.
-                            frameDelay = BinaryPrimitives.ReadUInt32BigEndian(s.AsSpan((int)at3 + 4));
+                            frameDelay = BinaryPrimitives.ReadUInt32BigEndian(s.AsSpan((int)changeAt + 4));
                             // Flag 1 sets the delay for the next group only, and flag 2 also makes
                             // it the new default.
-                            pendingAccumulate = change == 1;
-                            if (change == 2) nextAccumulate = frameDelay;
+                            delayForOneGroup = change == 1;
+                            if (change == 2) defaultDelay = frameDelay;
                         }
                     }
                 }
@@ -478,8 +478,8 @@ public static class MngCodec
         if (width * height * (images + 1) > MaxPixels)
             throw new MngException("too big to open");
         long inflated = 0;
-        foreach (var film in groups)
-            foreach (var img in film.Images)
+        foreach (var finished in groups)
+            foreach (var img in finished.Images)
             {
                 // Inflated sizes are known from headers alone, so every picture is checked before
                 // any decompression. A 100 × 100 8-bit RGBA picture needs 401 × 100 = 40,100
@@ -498,15 +498,15 @@ public static class MngCodec
         blank = new byte[(long)W * H * 4];
         canvas = blank;
 
-        foreach (var film in groups)
+        foreach (var finished in groups)
         {
             // Ticks become milliseconds: a delay of 3 at 30 ticks per second gives 100 ms, and
             // adding 0.5 rounds 33.3 down to 33.
-            double delay = instant ? 100 : film.Delay * 1000.0 / ticksPerSecond;
-            if (film.Mode == 4) canvas = blank;                       // replace with nothing
+            double delay = instant ? 100 : finished.Delay * 1000.0 / ticksPerSecond;
+            if (finished.Mode == 4) canvas = blank;                   // replace with nothing
             // An empty group only survives EndGroup in mode 4, so this emits a blank frame.
-            if (film.Images.Count == 0 && delay > 0) AddFrame((long)(delay + 0.5));
-            foreach (var img in film.Images)
+            if (finished.Images.Count == 0 && delay > 0) AddFrame((long)(delay + 0.5));
+            foreach (var img in finished.Images)
             {
                 var uncompressed = Pixels(img, H);
                 // Each picture replaces the canvas outright with a fresh buffer, rather than being
@@ -514,10 +514,10 @@ public static class MngCodec
                 canvas = ToRgba(img, uncompressed, W, H);
                 // Groups with zero delay still update the canvas but emit no frame, so their
                 // picture shows up in the next frame that is emitted.
-                if (film.Mode is 1 or 3)                              // the picture is a new frame
+                if (finished.Mode is 1 or 3)                          // the picture is a new frame
                     if (delay > 0) AddFrame((long)(delay + 0.5));
             }
-            if (film.Images.Count > 0 && (film.Mode == 2 || film.Mode == 4))
+            if (finished.Images.Count > 0 && (finished.Mode == 2 || finished.Mode == 4))
                 if (delay > 0) AddFrame((long)(delay + 0.5));         // leave what it drew
         }
         // If every frame was skipped, the last canvas is returned as one 100 ms frame, so the
