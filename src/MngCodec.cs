@@ -284,19 +284,19 @@ public static class MngCodec
             {
                 int at = (y * W + x) * 4;
                 int first = Sample(px, row, x * channels, depth);
-                int r = To8(first), gr = r, b = r, alpha = 255;
+                int r = To8(first), g = r, b = r, alpha = 255;
                 bool keyed = key != null && first == key[0];
                 if (type is 2 or 6)
                 {
-                    int g = Sample(px, row, x * channels + 1, depth);
+                    int second = Sample(px, row, x * channels + 1, depth);
                     int third = Sample(px, row, x * channels + 2, depth);
-                    gr = To8(g); b = To8(third);
-                    keyed = keyed && g == key![1] && third == key[2];
+                    g = To8(second); b = To8(third);
+                    keyed = keyed && second == key![1] && third == key[2];
                     if (type == 6) alpha = To8(Sample(px, row, x * channels + 3, depth));
                 }
                 else if (type == 4) alpha = To8(Sample(px, row, x * channels + 1, depth));
                 if (keyed) alpha = 0;
-                result[at] = (byte)r; result[at + 1] = (byte)gr;
+                result[at] = (byte)r; result[at + 1] = (byte)g;
                 result[at + 2] = (byte)b; result[at + 3] = (byte)alpha;
             }
         }
@@ -661,12 +661,12 @@ public static class MngCodec
         // follow by value.
         colors.Sort((x, y) => (x >> 24) == (y >> 24) ? x.CompareTo(y)
                                                      : (x >> 24).CompareTo(y >> 24));
-        var runs = new HashSet<uint>();
-        foreach (uint color in colors) if (color != 0) runs.Add(color & 0xFFFFFF);
+        var used = new HashSet<uint>();
+        foreach (uint color in colors) if (color != 0) used.Add(color & 0xFFFFFF);
         // Gives the transparent entry the smallest RGB no opaque colour uses, so every palette
         // entry is distinct.
         uint unused = 0;
-        while (runs.Contains(unused)) unused++;
+        while (used.Contains(unused)) unused++;
         var remap = new byte[256];
         var palette = new byte[colors.Count * 3];
         var alpha = new List<byte>();
